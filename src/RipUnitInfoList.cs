@@ -1,0 +1,7 @@
+using Ixvera.Proglibs.Ipc2;
+using Ixvera.Proglibs.Dus;
+
+// :flavor=cs:
+
+namespace Ixvera.IFace.Slami {
+}
