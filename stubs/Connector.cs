@@ -21,7 +21,7 @@ namespace Ixvera.Proglibs.Ipc2
         private const int DefaultPort = 47400;
 
         private string mProtocolChksum;
-        private TcpListener mListener;
+        private volatile TcpListener mListener;
 
         /// <summary>
         /// The server sends the checksum first on every connection it accepts.
@@ -62,7 +62,7 @@ namespace Ixvera.Proglibs.Ipc2
                         }
                     }
                 }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                catch (Exception) when (mListener != listener)
                 {
                     // UnregisterServerImpl stopped the listener.
                 }
@@ -74,8 +74,9 @@ namespace Ixvera.Proglibs.Ipc2
         /// </summary>
         public void UnregisterServerImpl()
         {
-            mListener?.Stop();
+            TcpListener listener = mListener;
             mListener = null;
+            listener?.Stop();
         }
 
         /// <summary>
