@@ -20,11 +20,19 @@ namespace Ixvera.IFace.Slami.Tests
         public readonly TestSession mSession = new TestSession();
         public string mClientName;
         public IClientSession mClientSession;
+        /// <summary>
+        /// Pushed to the client from inside RegisterClient when set.
+        /// </summary>
+        public List<RipUnitInfo> mPushOnRegister;
 
         public IServerSession RegisterClient(string clientName, IClientSession clientSession)
         {
             mClientName = clientName;
             mClientSession = clientSession;
+            if (mPushOnRegister != null)
+            {
+                clientSession.RipUnitInfoUpdate(mPushOnRegister);
+            }
             return mSession;
         }
 
