@@ -117,8 +117,8 @@ namespace Ixvera.IFace.Slami
         {
             // The module list must contain "slami", since proxies and stubs resolve their module
             // id by that name.
-            var moduleReplicaIndex = new List<String>() {"slami"};
-            ConnectionHandler ch = sInstance.ConnectImpl("SLAMI", host, moduleReplicaIndex);
+            var moduleNames = new List<String>() {"slami"};
+            ConnectionHandler ch = sInstance.ConnectImpl("SLAMI", host, moduleNames);
 
 
             // The 9 bytes are the 4-byte stub id, the 1-byte module id and the 4-byte function id
