@@ -41,9 +41,9 @@ namespace Ixvera.IFace.Slami
         {
             ByteStream retVal = null;
             ByteMarshaller.Decode(data.Reader, ch);
-            int returnMethodId = IntMarshaller.Decode(data.Reader, ch);
-            FunctionID methodId = (FunctionID)returnMethodId;
-            switch (methodId)
+            int methodId = IntMarshaller.Decode(data.Reader, ch);
+            FunctionID fId = (FunctionID)methodId;
+            switch (fId)
             {
                 case FunctionID.SECUREWIPEREPLYHANDLER__REMOVE_REF:
                 {
@@ -70,7 +70,7 @@ namespace Ixvera.IFace.Slami
                 }
 
                 default:
-                    Dus.Fatal("Unsupported method: " + returnMethodId);
+                    Dus.Fatal("Unsupported method: " + methodId);
                     break;
              }
              return retVal;

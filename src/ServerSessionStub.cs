@@ -46,9 +46,9 @@ namespace Ixvera.IFace.Slami
             // The module id byte is read only to advance past it; routing has already chosen this
             // stub.
             ByteMarshaller.Decode(data.Reader, ch);
-            int returnMethodId = IntMarshaller.Decode(data.Reader, ch);
-            FunctionID methodId = (FunctionID)returnMethodId;
-            switch (methodId)
+            int methodId = IntMarshaller.Decode(data.Reader, ch);
+            FunctionID fId = (FunctionID)methodId;
+            switch (fId)
             {
                 // The amount is the proxy's whole reference count, which may be greater than 1.
                 case FunctionID.SERVERSESSION__REMOVE_REF:
@@ -107,7 +107,7 @@ namespace Ixvera.IFace.Slami
                 default:
                     // An unknown function id is treated as fatal, as the two sides are built from
                     // the same FunctionID list.
-                    Dus.Fatal("Unsupported method: " + returnMethodId);
+                    Dus.Fatal("Unsupported method: " + methodId);
                     break;
              }
              return retVal;
