@@ -129,7 +129,7 @@ namespace Ixvera.IFace.Slami
             ByteMarshaller.Encode(toSend.Writer, 0, ch); // Global module
             // Function id 0 is the connect request, and the stub answers it with its own reference
             // and version string.
-            IntMarshaller.Encode(toSend.Writer, 0, ch); // CONNECT
+            IntMarshaller.Encode(toSend.Writer, (Int32)FunctionID.SLAMISERVER__CONNECT, ch);
 
             var data = ch.Send(toSend, true);
             // The server reference must be decoded before the version string, because the reply is
