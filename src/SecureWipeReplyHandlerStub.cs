@@ -49,8 +49,7 @@ namespace Ixvera.IFace.Slami
                 {
                     int amount = IntMarshaller.Decode(data.Reader, ch);
                     DecreaseReferenceCountLocked(amount);
-                    int responseSize = 0;
-                    retVal = ch.Allocate(responseSize);
+                    retVal = ch.Allocate(0);
                     ch.Free(data);
                     break;
                 }
@@ -64,8 +63,7 @@ namespace Ixvera.IFace.Slami
                     // copies.
                     Instance.Done(ripUnitId, result);
 
-                    int responseSize = 0;
-                    retVal = ch.Allocate(responseSize);
+                    retVal = ch.Allocate(0);
                     break;
                 }
 

@@ -55,8 +55,7 @@ namespace Ixvera.IFace.Slami
                 {
                     int amount = IntMarshaller.Decode(data.Reader, ch);
                     DecreaseReferenceCountLocked(amount);
-                    int responseSize = 0;
-                    retVal = ch.Allocate(responseSize);
+                    retVal = ch.Allocate(0);
                     ch.Free(data);
                     break;
                 }
@@ -67,8 +66,7 @@ namespace Ixvera.IFace.Slami
                     ch.Free(data);
                     Instance.UnregisterClient();
 
-                    int responseSize = 0;
-                    retVal = ch.Allocate(responseSize);
+                    retVal = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_STARTUP_WITHOUT_INSTALLING_RIP_UNITS:
@@ -76,8 +74,7 @@ namespace Ixvera.IFace.Slami
                     ch.Free(data);
                     Instance.StartupWithoutInstallingRipUnits();
 
-                    int responseSize = 0;
-                    retVal = ch.Allocate(responseSize);
+                    retVal = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_REMOVE_RIP_UNIT:
@@ -86,8 +83,7 @@ namespace Ixvera.IFace.Slami
                     ch.Free(data);
                     Instance.RemoveRipUnit(ripUnitId);
 
-                    int responseSize = 0;
-                    retVal = ch.Allocate(responseSize);
+                    retVal = ch.Allocate(0);
                     break;
                 }
                 case FunctionID.SERVERSESSION_SECURE_WIPE_RIP_UNITS:
@@ -99,8 +95,7 @@ namespace Ixvera.IFace.Slami
                     ch.Free(data);
                     Instance.SecureWipeRipUnits(ripUnitIds, replyHandler);
 
-                    int responseSize = 0;
-                    retVal = ch.Allocate(responseSize);
+                    retVal = ch.Allocate(0);
                     break;
                 }
 

@@ -698,8 +698,7 @@ namespace Ixvera.IFace.Slami
                         // exceptions there propagate out of Receive.
                         Instance.RipUnitInfoUpdate(ripUnitInfo);
 
-                        int size = 0;
-                        result = ch.Allocate(size);
+                        result = ch.Allocate(0);
                     }
                     break;
                 default:
