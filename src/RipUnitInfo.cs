@@ -104,7 +104,7 @@ namespace Ixvera.IFace.Slami {
             if (RipUnitCmdNetIp != null)
             {
                 builder.Append("; rip_unit_cmd_net_ip=");
-                builder.Append(RipUnitCmdNetIp.ToString());
+                builder.Append(RipUnitCmdNetIp);
             }
             else
             {
@@ -113,7 +113,7 @@ namespace Ixvera.IFace.Slami {
             if (RipUnitDataNetIp != null)
             {
                 builder.Append("; rip_unit_data_net_ip=");
-                builder.Append(RipUnitDataNetIp.ToString());
+                builder.Append(RipUnitDataNetIp);
             }
             else
             {
@@ -122,7 +122,7 @@ namespace Ixvera.IFace.Slami {
             if (BmmRipUnitId != null)
             {
                 builder.Append("; bmm_rip_unit_id=");
-                builder.Append(BmmRipUnitId.ToString());
+                builder.Append(BmmRipUnitId);
             }
             else
             {
